@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Zalvario.Meep.Connector.QuanoRen.Http;
 using Zalvario.Meep.Connector.QuanoRen.Mps;
-using Zalvario.Meep.Connector.QuanoRen.Vcard.Download;
 
 namespace Zalvario.Meep.Connector.QuanoRen
 {

@@ -1,6 +1,5 @@
 using System.IO;
 using System.IO.Compression;
-using Zalvario.Meep.Connector.QuanoRen.Vcard.Download;
 
 
 /// <summary>
