@@ -56,8 +56,13 @@ namespace Zalvario.PaymentServices
 		/// </summary>
 		public JObject FindBatch(string batchGuid, string enrollmentGuid)
 		{
+			return Find(batchGuid, enrollmentGuid)?.Batch;
+		}
+
+		private KeptBatch Find(string batchGuid, string enrollmentGuid)
+		{
 			lock (_batches)
-				return _batches.TryGetValue(batchGuid + "|" + enrollmentGuid, out var kept) ? kept.Batch : null;
+				return _batches.TryGetValue(batchGuid + "|" + enrollmentGuid, out var kept) ? kept : null;
 		}
 
 		private void Serve()
@@ -145,12 +150,9 @@ namespace Zalvario.PaymentServices
 		private JObject Status(JObject request)
 		{
 			var batchGuid = (string)request["ERPPaymentBatchGUID"];
-			KeptBatch kept;
-			lock (_batches)
-			{
-				if (!_batches.TryGetValue(batchGuid + "|" + (string)request["MIDEnrollmentGUID"], out kept))
-					return Error($"Could not find payment batch {batchGuid}");
-			}
+			var kept = Find(batchGuid, (string)request["MIDEnrollmentGUID"]);
+			if (kept == null)
+				return Error($"Could not find payment batch {batchGuid}");
 
 			var payments = kept.Batch["Payments"].Select((payment, index) => new JObject
 			{
