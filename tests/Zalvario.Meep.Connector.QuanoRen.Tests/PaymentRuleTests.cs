@@ -31,6 +31,7 @@ namespace Zalvario.Meep.Connector.QuanoRen.Tests
 		[InlineData("Error", "Could not find payment batch 42", null, "NotFound")]
 		[InlineData("Error", "Error", "ValidationError", "ValidationIssue")]
 		[InlineData("Error", "Bank account closed", "Rejected", "Error")]
+		[InlineData("Error", null, "Rejected", "Error")]
 		[InlineData("InProcess", "Working", null, "InProcess")]
 		[InlineData("ValidationIssue", "Bad vendor", null, "ValidationIssue")]
 		[InlineData("Paused", "Unknown", null, "Error")]

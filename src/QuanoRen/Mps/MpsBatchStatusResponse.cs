@@ -37,7 +37,7 @@ namespace Zalvario.Meep.Connector.QuanoRen.Mps
 				switch (Status)
 				{
 					case "Error":
-						if (StatusDescription.StartsWith("Could not find payment batch")) return RemoteBatchStatus.NotFound;
+						if (StatusDescription != null && StatusDescription.StartsWith("Could not find payment batch")) return RemoteBatchStatus.NotFound;
 						if (RpsStatus == "ValidationError") return RemoteBatchStatus.ValidationIssue;
 						return RemoteBatchStatus.Error;
 					case "InProcess":
