@@ -39,11 +39,11 @@ namespace Zalvario.Meep.Connector.QuanoRen
 
         internal int PmtFileRcdId { get; set; }
 
-        public bool Serialize(out string sJson, out string message)
+        public bool Serialize(out string json, out string message)
         {
             try
             {
-                var sch = new MpsPaymentBatch
+                var mpsBatch = new MpsPaymentBatch
                 {
                     CreateDate = DateTime.Now,  
                     PaymentBatchId = GpBatchId,
@@ -52,24 +52,24 @@ namespace Zalvario.Meep.Connector.QuanoRen
                     CallType = CallType.Trim()
                 };
                 
-                foreach (var mp in Payments)
+                foreach (var payment in Payments)
                 {
-                    var mpp = new MpsPayment(mp)
+                    var mpsPayment = new MpsPayment(payment)
                     {
                         CompanyBranchID = RemoteBankAccount,
                         RemoteEntityID = RemoteId,
                         CompanyBankID = CheckbookId
                     };
-                    sch.Payments.Add(mpp);
+                    mpsBatch.Payments.Add(mpsPayment);
                 }
 
-                sJson = JsonConvert.SerializeObject(sch);
+                json = JsonConvert.SerializeObject(mpsBatch);
                 message = "";
                 return true;
             }
             catch (Exception exc)
             {
-                sJson = "";
+                json = "";
                 message = exc.InnerException != null ? exc.InnerException.Message : exc.Message;
                 return false;
             }
@@ -126,7 +126,7 @@ namespace Zalvario.Meep.Connector.QuanoRen
             {
                 cmd.CommandText = query;
                 cmd.Parameters.AddWithValue("@fileId", fileId);
-                cmd.Parameters.AddWithValue("@FunctionalCurrencyCode", (object)conf.Company.FunctionalCurrencyCode ?? "");
+                cmd.Parameters.AddWithValue("@FunctionalCurrencyCode", conf.Company.FunctionalCurrencyCode ?? "");
                 using (var rdr = cmd.ExecuteReader())
                 {
                     if (rdr.Read())
