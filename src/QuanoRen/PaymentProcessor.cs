@@ -391,9 +391,9 @@ namespace Zalvario.Meep.Connector.QuanoRen
 
 			foreach (var responsePayment in response.Payments)
 			{
-				var remoteId = Payment.HandleResponse(conx, fileId, fundingType, responsePayment, out var errorMessage);
-				if (remoteId != 0 && !remoteErrors.ContainsKey(remoteId))
-					remoteErrors.Add(remoteId, errorMessage);
+				var errorCode = Payment.HandleResponse(conx, fileId, fundingType, responsePayment, out var errorMessage);
+				if (errorCode != 0 && !remoteErrors.ContainsKey(errorCode))
+					remoteErrors.Add(errorCode, errorMessage);
 			}
 
 			if (remoteErrors.Count == 1)

@@ -181,7 +181,7 @@ namespace Zalvario.Meep.Connector.QuanoRen
 
         public static int HandleResponse(SqlConnection conx, int fileId, FundingType fundingType, MpsPaymentStatusResponse pmtStatus, out string errorMessage)
         {
-            string ErrorCheckQueryText =
+            string sqlText =
                 "update dbo.MEEP_Payment" + Environment.NewLine +
                 "    set MEEP_PaymentMethod = @PaymentMethod" + Environment.NewLine +
                 "      , MEEP_FundingType = @FundingType" + Environment.NewLine +
@@ -196,7 +196,7 @@ namespace Zalvario.Meep.Connector.QuanoRen
                     if (conx.State != System.Data.ConnectionState.Open)
                         conx.Open();
 
-                    sqlCmd.CommandText = ErrorCheckQueryText;
+                    sqlCmd.CommandText = sqlText;
                     sqlCmd.Parameters.AddWithValue("@TransactionId", (pmtStatus.ErpPaymentId ?? "").ToUpper());
                     sqlCmd.Parameters.AddWithValue("@PaymentMethod", (int) pmtStatus.MeepPaymentMethod);
                     sqlCmd.Parameters.AddWithValue("@FundingType", (int) fundingType);
