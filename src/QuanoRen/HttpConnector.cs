@@ -75,8 +75,7 @@ namespace Zalvario.Meep.Connector.QuanoRen.Http
 			if (!result.IsSuccessStatusCode)
 				throw new Exception(result.ReasonPhrase);
 
-			string response = result.Content.ReadAsStringAsync().Result;
-			return response;
+			return result.Content.ReadAsStringAsync().Result;
 		}
 	}
 }

@@ -11,8 +11,7 @@ namespace Zalvario.Meep.Connector.QuanoRen
 	{
 		private IList<string> GetConfiguredLocations(string connectionString, string dbName)
 		{
-			var locationsList = new List<string>();
-			return locationsList;
+			return new List<string>();
 		}
 
 		public async Task<string> OutstandingChecksReportAsync(string connectionString, string dbName, DateTime fromDate, DateTime toDate, CancellationToken cancellationToken, int pollingRate)
