@@ -60,7 +60,7 @@ namespace Zalvario.Meep.Connector.QuanoRen
             if (errorMessages == null) throw new ArgumentNullException(nameof(errorMessages));
             var before = errorMessages.Count;
 
-            if (string.IsNullOrWhiteSpace(VendorName)) errorMessages.Add($"Vendor {VendorId}: Check name is missing");
+            if (string.IsNullOrWhiteSpace(CheckName)) errorMessages.Add($"Vendor {VendorId}: Check name is missing");
 
             if (string.IsNullOrWhiteSpace(CorpAddressLine1)) errorMessages.Add($"Vendor {VendorId}: primary address Line 1 is missing");
             if (string.IsNullOrWhiteSpace(CorpAddressCity)) errorMessages.Add($"Vendor {VendorId}: primary address City is missing");

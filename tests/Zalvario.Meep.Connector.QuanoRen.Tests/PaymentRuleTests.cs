@@ -11,6 +11,7 @@ namespace Zalvario.Meep.Connector.QuanoRen.Tests
 	public class PaymentRuleTests
 	{
 		[Theory]
+		[InlineData("check name", "Vendor ACETRAVE0001: Check name is missing")]
 		[InlineData("remit-to line 1", "Vendor ACETRAVE0001: remit-to address Line 1 is missing")]
 		[InlineData("negative amount", "Vendor ACETRAVE0001: Negative payments cannot be processed")]
 		[InlineData("no documents", "Vendor ACETRAVE0001: there must be at least one applied document")]
@@ -18,6 +19,7 @@ namespace Zalvario.Meep.Connector.QuanoRen.Tests
 		{
 			var batch = PaymentServiceTests.BuildBatch(new Configuration());
 			var payment = batch.Payments.First();
+			if (fault == "check name") payment.CheckName = "";
 			if (fault == "remit-to line 1") payment.RemitAddressLine1 = " ";
 			if (fault == "negative amount") payment.Amount = -1;
 			if (fault == "no documents") payment.PaymentDetails = new List<PaymentDetail>();
