@@ -45,7 +45,15 @@ namespace Zalvario.Meep.Connector.QuanoRen.Http
 			if (!response.IsSuccessStatusCode)
 			{
 				string responseString = response.Content.ReadAsStringAsync().Result;
-				MpsSendBatchResponse responseObject = JsonConvert.DeserializeObject<MpsSendBatchResponse>(responseString);
+				MpsSendBatchResponse responseObject;
+				try
+				{
+					responseObject = JsonConvert.DeserializeObject<MpsSendBatchResponse>(responseString);
+				}
+				catch (JsonException)
+				{
+					responseObject = null; // The body is not JSON, so the reason phrase is the message.
+				}
 				message = responseObject?.StatusDescription ?? response.ReasonPhrase;
 				return null;
 			}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Xunit;
@@ -22,14 +23,19 @@ namespace Zalvario.Meep.Connector.QuanoRen.Tests
 
 		public PaymentServiceTests()
 		{
+			var prefix = FreePrefix();
+			_service = new PaymentService(prefix);
+			_service.Start();
+			_config = new Configuration { BaseUrl = prefix, EnrollmentGuid = "E1F0C2D4-0000-4000-8000-000000000001", OcpApimSubscriptionKey = "test-key", CallType = "Payment " };
+		}
+
+		private static string FreePrefix()
+		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
 			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
 			listener.Stop();
-
-			_service = new PaymentService($"http://127.0.0.1:{port}/");
-			_service.Start();
-			_config = new Configuration { BaseUrl = $"http://127.0.0.1:{port}/", EnrollmentGuid = "E1F0C2D4-0000-4000-8000-000000000001", OcpApimSubscriptionKey = "test-key", CallType = "Payment " };
+			return $"http://127.0.0.1:{port}/";
 		}
 
 		public void Dispose()
@@ -143,6 +149,29 @@ namespace Zalvario.Meep.Connector.QuanoRen.Tests
 
 			Assert.Null(HttpConnector.SendPaymentBatch(_config, json, out var message));
 			Assert.Equal("Access denied due to missing subscription key.", message);
+		}
+
+		[Fact]
+		public void SendAnsweredWithoutJsonGivesTheReasonPhrase()
+		{
+			using (var gateway = new HttpListener())
+			{
+				_config.BaseUrl = FreePrefix();
+				gateway.Prefixes.Add(_config.BaseUrl);
+				gateway.Start();
+				Task.Run(() =>
+				{
+					using (var response = gateway.GetContext().Response)
+					{
+						var body = Encoding.UTF8.GetBytes("<html><body>Bad Gateway</body></html>");
+						response.StatusCode = 502;
+						response.OutputStream.Write(body, 0, body.Length);
+					}
+				});
+
+				Assert.Null(HttpConnector.SendPaymentBatch(_config, "{}", out var message));
+				Assert.Equal("Bad Gateway", message);
+			}
 		}
 
 		[Fact]
