@@ -206,8 +206,11 @@ namespace Zalvario.Meep.Connector.QuanoRen
 			{
 				var fundingType = GetFundingType(conx, fileId);
 				ProcessIndividualPayments(conx, fileId, fundingType, mpsResponse, out errorMessage);
-				if (fundingType == FundingType.Bulk)
-					CreateBulkPayment(conx, fileId, paymentFile.PaymentFileName, out errorMessage);
+				if (fundingType == FundingType.Bulk && !CreateBulkPayment(conx, fileId, paymentFile.PaymentFileName, out var bulkErrorMessage))
+				{
+					errorMessage = string.IsNullOrEmpty(errorMessage) ? bulkErrorMessage : $"{errorMessage}\n{bulkErrorMessage}";
+					return false;
+				}
 			}
 
 			return true;
