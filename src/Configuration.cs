@@ -106,7 +106,7 @@ namespace Zalvario.Meep.Connector.QuanoRen
                 cmd.Parameters.AddWithValue("@CallType", CallType);
                 cmd.Parameters.AddWithValue("@BaseUrl", BaseUrl);
 
-                return cmd.ExecuteNonQuery() == 1;
+                return (int)cmd.ExecuteScalar() == 1;
             }
         }
     }
